@@ -260,6 +260,19 @@ namespace GalbeTo
         [DllImport("kernel32.dll", SetLastError = true)]
         protected static extern Int32 CloseHandle(IntPtr hFile);
 
+        [DllImport("kernel32.dll", SetLastError = true)]
+        protected static extern Boolean ReadFile(IntPtr hFile, [Out] byte[] lpBuffer, UInt32 nNumberOfBytesToRead, out UInt32 lpNumberOfBytesRead, IntPtr lpOverlapped);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        protected static extern Boolean WriteFile(IntPtr hFile, byte[] lpBuffer, UInt32 nNumberOfBytesToWrite, out UInt32 lpNumberOfBytesWritten, IntPtr lpOverlapped);
+
+        /// <summary>
+        /// With a null overlapped it cancels every pending read or write on the handle, whichever
+        /// thread issued it.
+        /// </summary>
+        [DllImport("kernel32.dll", SetLastError = true)]
+        protected static extern Boolean CancelIoEx(IntPtr hFile, IntPtr lpOverlapped);
+
         [DllImport("hid.dll", SetLastError = true)]
         public static extern Boolean HidD_GetAttributes(SafeHandle HidDevObject, ref HIDD_ATTRIBUTES Attributes);
 

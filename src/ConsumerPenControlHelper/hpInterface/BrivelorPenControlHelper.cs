@@ -6,6 +6,7 @@ namespace ConsumerPenControlHelper.hpInterface
     using System.Windows;
     using System.Windows.Interop;
     using System.Windows.Threading;
+    using static BrivelorPenControlHelper.WpfFields;
 
     internal static class BrivelorPenControlHelper
     {
@@ -56,7 +57,17 @@ namespace ConsumerPenControlHelper.hpInterface
             return isSupport;
         }
 
-        internal static EmptyWindow emptyWindow = null;
+        /// <summary>
+        /// The fields of WPF types stand in a class of their own, so that the rest of this class
+        /// loads where WPF is missing; they are touched only by the hook.
+        /// </summary>
+        internal static class WpfFields
+        {
+            internal static EmptyWindow emptyWindow = null;
+            internal static System.Windows.Interop.HwndSourceHook hshWnProc;
+            internal static HwndSource hs;
+        }
+
         internal static System.Threading.Thread staThread = null;
         private static InputDevice brivelorInputDevice = null;
         private static int lastBatteryLevel = -2;
@@ -118,14 +129,11 @@ namespace ConsumerPenControlHelper.hpInterface
             }
         }
 
-        private static System.Windows.Interop.HwndSourceHook hshWnProc;
         private static IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
             brivelorInputDevice.ProcessInputCommand(msg, wParam, lParam);
             return IntPtr.Zero; // can set handled to true if handled
         }
-
-        private static HwndSource hs;
 
         private static void GalbeToRawInputHandler(object sender, InputDevice.HIDDeviceEventArgs e)
         {

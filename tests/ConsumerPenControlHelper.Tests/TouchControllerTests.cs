@@ -103,20 +103,20 @@ namespace ConsumerPenControlHelper.Tests
             Pen.TouchBatteryInfoChanged += onBattery;
             Pen.WatchPenUsage += onUse;
 
-            foreach (int level in new[] { 57, 58, 101 })
+            foreach (int level in new[] { 57, 58, 101, 101 })
             {
                 StandIn.StandInPenReport(level);
             }
             Assert.Equal(new[] { (PenBatteryState.BatteryLevelAvaliable, 60), (PenBatteryState.NotCompatible, -1) }, batteries);
-            Assert.Equal(3, uses);
+            Assert.Equal(4, uses);
             Assert.True(Pen.IsUserHasUsedPenBefore());
 
             Pen.TouchBatteryInfoChanged -= onBattery;
             StandIn.StandInPenReport(30);
-            Assert.Equal(4, uses);
+            Assert.Equal(5, uses);
             Pen.WatchPenUsage -= onUse;
             StandIn.StandInPenReport(90);
-            Assert.Equal(4, uses);
+            Assert.Equal(5, uses);
             Assert.Equal(2, batteries.Count);
         }
 

@@ -189,8 +189,8 @@ namespace ConsumerPenControlRoot
                 {
                     try
                     {
-                        ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_BaseBoard");
-                        ManagementObjectCollection moc = searcher.Get();
+                        using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_BaseBoard"))
+                        using (ManagementObjectCollection moc = searcher.Get())
                         foreach (ManagementObject mo in moc)
                         {
                             // Get current product name

@@ -33,6 +33,10 @@ namespace ConsumerPenControlRoot
         /// -1 marks "no reading yet", so the first real reading counts as a change.
         /// </summary>
         private static int lastBatteryLevel = -1;
+        /// <summary>
+        /// Held by the event tasks and the poller while they compare and update the last state.
+        /// </summary>
+        private static readonly object lastStateLock = new object();
 
         public static void Initialize()
         {
@@ -115,7 +119,9 @@ namespace ConsumerPenControlRoot
 						{
 							batteryLevel = ConsumerPenControlHelper.FormalizeBatteryLevel(batteryLevel);
 							// Raises the event only on change. The poller shares these fields and
-							// does the same test, so both paths together report each state once.
+							// does the same test under the same lock, so both paths together report
+							// each state once.
+							lock (lastStateLock)
 							if (lastIsAttach != isPenAttach || lastIsCharging != isPenCharging || lastBatteryLevel != batteryLevel)
 							{
 								ConsumerPenControlHelper._WirelessChargerBatteryInfoChanged?.Invoke(null, new WirelessChargerBatteryEventArgs() { IsAttached = isPenAttach, IsCharging = isPenCharging, BatteryLevel = batteryLevel });
@@ -281,6 +287,7 @@ namespace ConsumerPenControlRoot
 			if (GetPenStateFromCharger(out bool isPenAttach, out bool isPenCharging, out int batteryLevel))
 			{
 				batteryLevel = ConsumerPenControlHelper.FormalizeBatteryLevel(batteryLevel);
+				lock (lastStateLock)
 				if (lastIsAttach != isPenAttach || lastIsCharging != isPenCharging || lastBatteryLevel != batteryLevel)
 				{
 					ConsumerPenControlHelper._WirelessChargerBatteryInfoChanged?.Invoke(null, new WirelessChargerBatteryEventArgs() { IsAttached = isPenAttach, IsCharging = isPenCharging, BatteryLevel = batteryLevel });

@@ -37,6 +37,7 @@ namespace GalbeTo
             if (!m_BrivelorTpInst.Connect())
             {
                 System.Console.WriteLine("Connect Device Fail!");
+                m_BrivelorTpInst = null;
                 return false;
             }
             m_BrivelorTpInst.Disconnect();
@@ -55,6 +56,7 @@ namespace GalbeTo
                 if (!m_BrivelorTpInst.Connect())
                 {
                     System.Console.WriteLine("Connect Device Fail!");
+                    m_BrivelorTpInst = null;
                     return false;
                 }
             }
@@ -81,6 +83,7 @@ namespace GalbeTo
                 if (!m_BrivelorTpInst.Connect())
                 {
                     System.Console.WriteLine("Connect Device Fail!");
+                    m_BrivelorTpInst = null;
                     return false;
                 }
             }
@@ -107,6 +110,7 @@ namespace GalbeTo
                 if (!m_BrivelorTpInst.Connect())
                 {
                     System.Console.WriteLine("Connect Device Fail!");
+                    m_BrivelorTpInst = null;
                     return false;
                 }
             }
@@ -128,6 +132,7 @@ namespace GalbeTo
                 if (!m_BrivelorTpInst.Connect())
                 {
                     System.Console.WriteLine("Connect Device Fail!");
+                    m_BrivelorTpInst = null;
                     return false;
                 }
             }
@@ -151,6 +156,7 @@ namespace GalbeTo
                 if (!m_BrivelorTpInst.Connect())
                 {
                     System.Console.WriteLine("Connect Device Fail!");
+                    m_BrivelorTpInst = null;
                     return false;
                 }
             }
@@ -323,10 +329,10 @@ namespace GalbeTo
             retVal = CmdKeyCodeGet(1, ref one, ref two);
             if (retVal == true)
             {
-                // A second byte below 0x19 is taken straight as an index into HPBtnList, whose
+                // A second byte below 0x18 is taken straight as an index into HPBtnList, whose
                 // entry i has KeyCode i; any higher value means the button holds an extended code,
                 // so the sketch list is used.
-                if (two < 0x19)
+                if (two < 0x18)
                 {
                     Btn1Idx = two;
                 }
@@ -340,7 +346,7 @@ namespace GalbeTo
             retVal = CmdKeyCodeGet(2, ref one, ref two);
             if (retVal == true)
             {
-                if (two < 0x19)
+                if (two < 0x18)
                 {
                     Btn2Idx = two;
                 }
@@ -397,7 +403,8 @@ namespace GalbeTo
             if (!_sem.WaitOne(timeout, true)) return false;
             lock (_queue)
             {
-                rValue = _queue.Dequeue();
+                if (_queue.Count > 0) rValue = _queue.Dequeue();
+                else return false;
             }
             return true;
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using ConsumerPenControlRoot;
 using Xunit;
 using Pen = ConsumerPenControlRoot.ConsumerPenControlHelper;
@@ -71,6 +72,41 @@ namespace ConsumerPenControlHelper.Tests
             Assert.False(Pen.GetBatteryInfoFromTouch(out _, out _));
             Assert.Throws<Exception>(() => Pen.TouchBatteryInfoChanged += (s, e) => { });
             Assert.Throws<Exception>(() => Pen.WatchPenUsage += (s, e) => { });
+        }
+
+        [Fact]
+        public void BrivelorCommands_ConnectAgain_AfterAFailedConnect()
+        {
+            // Neither a failed check nor a failed command keeps the unconnected controller.
+            StandIn.Detect(null);
+            StandIn.Set("brivelor");
+            Assert.True(GalbeTo.ApBtnMode.HPBtnApply((int)PenButtonFunction.Undo, (int)PenButtonFunction.VolumeUp));
+
+            StandIn.Detect("brivelor");
+            StandIn.Set(null);
+            Assert.False(Pen.SetButtonFunction(PenButtonFunction.Undo, PenButtonFunction.VolumeUp));
+            StandIn.Set("brivelor");
+            Assert.True(Pen.SetButtonFunction(PenButtonFunction.Undo, PenButtonFunction.VolumeUp));
+        }
+
+        [Fact]
+        public void ReportQueue_Clear_WakesAWaitingReaderWithNothing()
+        {
+            var queue = new GalbeTo.BlockingQueue<byte>();
+            byte value = 0;
+            Exception thrown = null;
+            bool read = true;
+            var reader = new Thread(() =>
+            {
+                try { read = queue.Dequeue(5000, ref value); }
+                catch (Exception ex) { thrown = ex; }
+            });
+            reader.Start();
+            while (reader.ThreadState != ThreadState.WaitSleepJoin) Thread.Sleep(10);
+            queue.Clear();
+            reader.Join();
+            Assert.Null(thrown);
+            Assert.False(read);
         }
 
         [Fact]

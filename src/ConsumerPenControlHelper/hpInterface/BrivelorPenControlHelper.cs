@@ -42,15 +42,15 @@ namespace ConsumerPenControlHelper.hpInterface
                             // Check 2 passed
                             LogHelper.WriteLog(LogType.INFO, "2. Supported l:" + l_aftq_index + " b:" + b_aftq_index + " t:" + t_aftq_index);
                             isSupport = true;
-
-                            // Restores the button mapping read before the probe, so the check
-                            // leaves the user's configuration as it found it. Only the last two
-                            // saved indices are passed back.
-                            ApBtnMode.HPBtnApply(b_saved_side_index, t_saved_side_index);
-                            ApBtnMode.BtnFuncIdxGet(ref l_saved_side_index, ref b_saved_side_index, ref t_saved_side_index);
-                            LogHelper.WriteLog(LogType.INFO, "3. Write back 1. and get l:" + l_saved_side_index + " b:" + b_saved_side_index + " t:" + t_saved_side_index);
                         }
                     }
+
+                    // Restores the button mapping read before the probe, whatever the probe read
+                    // back, so the check leaves the user's configuration as it found it. Only the
+                    // last two saved indices are passed back.
+                    ApBtnMode.HPBtnApply(b_saved_side_index, t_saved_side_index);
+                    ApBtnMode.BtnFuncIdxGet(ref l_saved_side_index, ref b_saved_side_index, ref t_saved_side_index);
+                    LogHelper.WriteLog(LogType.INFO, "3. Write back 1. and get l:" + l_saved_side_index + " b:" + b_saved_side_index + " t:" + t_saved_side_index);
                 }
             }
             LogHelper.WriteLog(LogType.INFO, "----CheckSupport's result is "+ isSupport.ToString());
@@ -78,13 +78,13 @@ namespace ConsumerPenControlHelper.hpInterface
             if (!ConsumerPenControlHelper._isSupport.HasValue || !ConsumerPenControlHelper._isSupport.Value)
                 return;
 
-            // A non-null device means the hook is already running, so a repeated start does not
-            // create a second thread or window.
-            if (brivelorInputDevice == null)
+            // A thread means the hook is already started, even before it has made the device, so
+            // a repeated start does not create a second thread or window.
+            if (staThread == null)
             {
                 // -2 is outside every reported level, so the first report after a restart always
                 // counts as a change.
-                lastBatteryLevel = -2;
+                lastBatteryLevel = lastFormalizedBatteryLevel = -2;
                 staThread = new System.Threading.Thread(delegate ()
                 {
                     emptyWindow = new EmptyWindow();
@@ -118,6 +118,7 @@ namespace ConsumerPenControlHelper.hpInterface
                 HwndSource.FromHwnd(emptyWindow.WindowHandle).RemoveHook(hshWnProc);
                 brivelorInputDevice.HIDHandler -= GalbeToRawInputHandler;
                 brivelorInputDevice = null;
+                staThread = null;
                 // The window belongs to the STA thread, so closing it and ending its dispatcher
                 // must run on that thread.
                 emptyWindow.Dispatcher.Invoke(delegate ()
@@ -131,7 +132,7 @@ namespace ConsumerPenControlHelper.hpInterface
 
         private static IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
-            brivelorInputDevice.ProcessInputCommand(msg, wParam, lParam);
+            brivelorInputDevice?.ProcessInputCommand(msg, wParam, lParam);
             return IntPtr.Zero; // can set handled to true if handled
         }
 

@@ -53,6 +53,9 @@ namespace GalbeTo
 
             if (!xOpenInputHIDDevice())
             {
+                // The device found above already reads reports; it is released, since callers
+                // drop an instance whose Connect failed.
+                Disconnect();
                 return false;
             }
 

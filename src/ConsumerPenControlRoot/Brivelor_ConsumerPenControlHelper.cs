@@ -420,7 +420,7 @@ namespace ConsumerPenControlRoot
                 // The choice is saved to the registry before the firmware call, so the saved value
                 // stays even if applying it fails, and the next resume tries it again.
                 UserConfig.BottomButtonIndex = (int)bottomFunction;
-                UserConfig.TopButtonIndex = (int)topFunction; ;
+                UserConfig.TopButtonIndex = (int)topFunction;
 
                 bool ret = false;
                 if (vender == Venders.BRIVELOR)
@@ -625,10 +625,10 @@ namespace ConsumerPenControlRoot
         internal EmptyWindow()
         {
             InitializeComponent();
-            this.SourceInitialized += MainWindow_SourceInitialized;
+            this.SourceInitialized += EmptyWindow_SourceInitialized;
         }
 
-        private void MainWindow_SourceInitialized(object sender, EventArgs e)
+        private void EmptyWindow_SourceInitialized(object sender, EventArgs e)
         {
             this.WindowHandle = new System.Windows.Interop.WindowInteropHelper(this).Handle;
             // Hidden right after the handle exists, so the window is never meant to stay visible.

@@ -195,8 +195,7 @@ namespace ConsumerPenControlRoot
 			// GetPenStateFromCharger treats its absence as failure.
 			if (returnCode == 0 && returnDataSize != 0)
 			{
-				byte[] returnBytes = new byte[returnDataSize];
-				returnBytes = task.Result["returnData"].ToObject<byte[]>();
+				byte[] returnBytes = task.Result["returnData"].ToObject<byte[]>();
 				retobj.Add("returnBytes", returnBytes);
 				if (returnBytes != null)
 				{

@@ -6,13 +6,12 @@ using System.Threading.Tasks;
 using System.Threading;
 using Microsoft.Win32.SafeHandles;
 using System.Diagnostics;
-using GalbeTo;
 
 namespace GalbeTo
 {
     internal static class ApBtnMode
     {
-        private const int BRIVELOR_VID = 0x04F3;
+        internal const int BRIVELOR_VID = 0x04F3;
         public static int m_iValidInterval = 6000;
         public static System.Timers.Timer timersTimer = new System.Timers.Timer();
         public static Int32 iListType = 0;

@@ -92,7 +92,7 @@ namespace ConsumerPenControlHelper.hpInterface
                     while (emptyWindow.WindowHandle == IntPtr.Zero);
 
                     brivelorInputDevice = new InputDevice(emptyWindow.WindowHandle);
-                    if (brivelorInputDevice.RegisterHIDDevice(0x04F3, 0, "", 13))
+                    if (brivelorInputDevice.RegisterHIDDevice(ApBtnMode.BRIVELOR_VID, 0, "", 13))
                     { 
                         brivelorInputDevice.HIDHandler += GalbeToRawInputHandler;
                         hshWnProc = WndProc;
